@@ -48,7 +48,7 @@ namespace Desktop
                         Size = saved.Size
                     };
                     window.Show();
-                    window.WindowState = saved.State;
+                    window.Maximized = saved.State == FormWindowState.Maximized;
                 }
             }
             if (!OpenWindows.Any())
@@ -111,12 +111,11 @@ namespace Desktop
             var state = new WindowState();
             foreach (var window in OpenWindows)
             {
-                var bounds = window.WindowState == FormWindowState.Normal ? window.Bounds : window.RestoreBounds;
                 state.OpenWindows.Add(new WindowState.OpenWindow
                 {
-                    Location = bounds.Location,
-                    Size = bounds.Size,
-                    State = window.WindowState,
+                    Location = window.NormalBounds.Location,
+                    Size = window.NormalBounds.Size,
+                    State = window.Maximized ? FormWindowState.Maximized : window.WindowState,
                     UserId = window.Syncer == null ? null : window.Syncer.User.UserId
                 });
             }
