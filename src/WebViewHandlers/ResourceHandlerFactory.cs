@@ -1,7 +1,7 @@
 /*
- * Serves blob downloads from a per-user temp cache. A request matching the blob API pattern is
- * answered from the cached file when one exists. Otherwise a background download starts and CEF
- * loads the URL itself. The constructor creates the cache folder up front so later lookups and
+ * Serves blob downloads from a per-user temp cache. A request for an API blob URL
+ * (Host.ApiBaseUrl + "/2/blob/", where RequestHandler sends blob requests) is answered from the
+ * cached file when one exists. Otherwise a background download starts and CEF loads the URL itself. The constructor creates the cache folder up front so later lookups and
  * downloads have a directory.
  */
 using System.IO;
@@ -37,7 +37,7 @@ namespace Desktop.WebViewHandlers
             IRequest request)
         {
             // Returning null lets CEF fetch every non-blob URL normally.
-            if (!Regex.Match(request.Url, "https://api.jaltetra.com/2/blob/", RegexOptions.IgnoreCase).Success)
+            if (!Regex.Match(request.Url, Regex.Escape(Host.ApiBaseUrl + "/2/blob/"), RegexOptions.IgnoreCase).Success)
                 return null;
             var filePath = BlobDownloader.GetInstance(_syncer).GetFilePath(request.Url);
             if (new FileInfo(filePath).Exists)
