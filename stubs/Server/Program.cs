@@ -1,11 +1,11 @@
 /*
  * Stand-in for the Jaltetra web, API and CDN servers, which can't be had here. It listens on
  * 127.0.0.1 at the ports the desktop client's local-server setting names (web 9010, API 9020, CDN
- * 7000) and keeps its data in the folder given as its argument. The web host serves the desktop
- * sign-in page (issuing a new user id and token per sign-in, printed), the app page listing the
- * stored documents' blobs, and a settings dialog page. The API answers only issued bearer tokens:
- * blobs, document upload (pushed to the user's WebSockets) and export, and diagnostic reports.
- * The CDN serves the files under <data>/cdn.
+ * 7000) and keeps its data, issued tokens included, in the folder given as its argument. The web
+ * host serves the desktop sign-in page (issuing a new user id and token per sign-in, printed), the
+ * app page listing the stored documents' blobs, and a settings dialog page. The API answers only
+ * issued bearer tokens: blobs, document upload (pushed to the user's WebSockets) and export, and
+ * diagnostic reports. The CDN serves the files under <data>/cdn.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -16,7 +16,10 @@ using System.Text.Json;
 
 var data = Path.GetFullPath(args.Length > 0 ? args[0] : "server-data");
 Directory.CreateDirectory(Path.Combine(data, "cdn"));
-var tokens = new ConcurrentDictionary<string, string>();
+var tokensFile = Path.Combine(data, "tokens.txt");
+var tokens = new ConcurrentDictionary<string, string>(File.Exists(tokensFile)
+    ? File.ReadAllLines(tokensFile).Select(line => line.Split(' ')).ToDictionary(p => p[0], p => p[1])
+    : new Dictionary<string, string>());
 var sockets = new ConcurrentDictionary<WebSocket, string>();
 var nextId = 0;
 
@@ -45,6 +48,7 @@ app.MapGet("/account/desktop-login", () =>
         var user = "user" + Interlocked.Increment(ref nextId);
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         tokens[token] = user;
+        File.AppendAllText(tokensFile, $"{token} {user}\n");
         Console.WriteLine($"issued token {token} for {user}");
         var query = $"user_id={user}&oauth_token={token}&desktop_folder_id=folder-{user}" +
             "&websocket_url=ws://localhost:9020/websocket&notify_websocket_url=ws://localhost:9020/notify" +
