@@ -64,19 +64,20 @@ namespace Desktop.Tests
         }
 
         /// <summary>
-        /// Signed out, with no window open, as at a new start.
+        /// Signed out and started, with no window open, so the dispatcher works.
         /// </summary>
         public static void Reset()
         {
             Run(() =>
             {
+                Accounts.Instance.Clear();
+                Accounts.Instance.SaveState();
+                new ApplicationController();
                 foreach (var window in ApplicationController.OpenWindows.ToArray())
                 {
                     window.Dispose();
                     ApplicationController.OpenWindows.Remove(window);
                 }
-                Accounts.Instance.Clear();
-                Accounts.Instance.SaveState();
             });
         }
     }
