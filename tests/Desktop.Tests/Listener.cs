@@ -34,6 +34,8 @@ namespace Desktop.Tests
         /// </summary>
         public Listener(int port, Func<HttpListenerContext, Task> handler)
         {
+            // The fixture points the program at the local servers before Host is first read.
+            Fixture.Run(() => { });
             _listener.Prefixes.Add(string.Format("http://localhost:{0}/", port));
             _listener.Start();
             Task.Run(async () =>
