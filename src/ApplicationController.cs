@@ -199,7 +199,8 @@ namespace Desktop
     }
 
     /// <summary>
-    /// Queues actions onto the main thread through the hidden window's handle.
+    /// Queues actions onto the main thread through the hidden window's handle. As with WPF's
+    /// dispatcher after shutdown, an action queued once the hidden window is gone is dropped.
     /// </summary>
     class Dispatcher
     {
@@ -212,7 +213,10 @@ namespace Desktop
 
         public void InvokeAsync(Action action)
         {
-            _control.BeginInvoke(action);
+            if (_control.IsHandleCreated)
+            {
+                _control.BeginInvoke(action);
+            }
         }
     }
 }

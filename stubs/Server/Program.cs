@@ -154,14 +154,14 @@ async Task Socket(HttpContext context)
     {
         while (socket.State == WebSocketState.Open)
         {
-            var result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+            var result = await socket.ReceiveAsync(buffer, app.Lifetime.ApplicationStopping);
             if (result.MessageType == WebSocketMessageType.Close)
             {
                 await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
             }
         }
     }
-    catch (WebSocketException)
+    catch (Exception e) when (e is WebSocketException || e is OperationCanceledException)
     {
     }
     sockets.TryRemove(socket, out _);
