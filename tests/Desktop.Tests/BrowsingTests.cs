@@ -129,40 +129,45 @@ namespace Desktop.Tests
             Assert.Equal("https://elsewhere.example/", opened);
             Assert.Null(browser);
 
-            var settings = Host.WebBaseUrl + "/settings";
-            Assert.False(handler.OnBeforePopup(null, null, null, settings, null,
-                WindowOpenDisposition.NewForegroundTab, true, null, ref noJavascript, out browser));
-            var dialog = Fixture.Run(() => Application.OpenForms.OfType<WebDialogWindow>().Single());
-            Assert.Same(dialog.WebView, browser);
-            Assert.Same(window, dialog.Owner);
-            Fixture.Run(() => dialog.Close());
+            using (new Listener(9010, Listener.Reply(200)))
+            {
+                Assert.False(handler.OnBeforePopup(null, null, null, Host.WebBaseUrl + "/settings", null,
+                    WindowOpenDisposition.NewForegroundTab, true, null, ref noJavascript, out browser));
+                var dialog = Fixture.Run(() => Application.OpenForms.OfType<WebDialogWindow>().Single());
+                Assert.Same(dialog.WebView, browser);
+                Assert.Same(window, dialog.Owner);
+                Fixture.Run(() => dialog.Close());
+            }
         }
 
         [Fact]
         public void TheDialogAddsTheSessionClosesWhenDoneAndCancelsPopups()
         {
             var window = SignedIn();
-            var dialog = Fixture.Run(() =>
+            using (new Listener(9010, Listener.Reply(200)))
             {
-                var opened = new WebDialogWindow(window, Host.WebBaseUrl + "/settings");
-                opened.Show();
-                return opened;
-            });
-            var handler = (IRequestHandler) dialog.WebView.RequestHandler;
+                var dialog = Fixture.Run(() =>
+                {
+                    var opened = new WebDialogWindow(window, Host.WebBaseUrl + "/settings");
+                    opened.Show();
+                    return opened;
+                });
+                var handler = (IRequestHandler) dialog.WebView.RequestHandler;
 
-            var request = new Request(Host.WebBaseUrl + "/settings?page=2");
-            handler.OnBeforeResourceLoad(null, null, null, request, null);
-            Assert.Equal(Host.WebBaseUrl + "/settings?page=2&_api_session=tok7", request.Url);
-            Assert.False(handler.OnBeforeBrowse(null, null, null, new Request("https://elsewhere.example/"), false));
+                var request = new Request(Host.WebBaseUrl + "/settings?page=2");
+                handler.OnBeforeResourceLoad(null, null, null, request, null);
+                Assert.Equal(Host.WebBaseUrl + "/settings?page=2&_api_session=tok7", request.Url);
+                Assert.False(handler.OnBeforeBrowse(null, null, null, new Request("https://elsewhere.example/"), false));
 
-            var noJavascript = false;
-            IWebBrowser browser;
-            Assert.True(((ILifeSpanHandler) dialog.WebView.LifeSpanHandler).OnBeforePopup(null, null, null,
-                Host.WebBaseUrl + "/x", null, WindowOpenDisposition.NewForegroundTab, true, null,
-                ref noJavascript, out browser));
+                var noJavascript = false;
+                IWebBrowser browser;
+                Assert.True(((ILifeSpanHandler) dialog.WebView.LifeSpanHandler).OnBeforePopup(null, null, null,
+                    Host.WebBaseUrl + "/x", null, WindowOpenDisposition.NewForegroundTab, true, null,
+                    ref noJavascript, out browser));
 
-            handler.OnProtocolExecution(null, null, "jaltetra-web-dialog://done");
-            Fixture.WaitFor(() => dialog.IsDisposed);
+                handler.OnProtocolExecution(null, null, "jaltetra-web-dialog://done");
+                Fixture.WaitFor(() => dialog.IsDisposed);
+            }
         }
     }
 }
