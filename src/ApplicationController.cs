@@ -20,7 +20,6 @@ namespace Desktop
         private static ApplicationController _instance;
         public static readonly List<MainWindow> OpenWindows = new List<MainWindow>();
         private readonly ApplicationHiddenWindow _hiddenWindow;
-        private bool _exiting;
 
         public static ApplicationController Instance
         {
@@ -86,14 +85,11 @@ namespace Desktop
         /// <summary>
         /// True from the start of Exit, so closing windows don't start it again.
         /// </summary>
-        public bool Exiting
-        {
-            get { return _exiting; }
-        }
+        public bool Exiting { get; private set; }
 
         public void Exit()
         {
-            _exiting = true;
+            Exiting = true;
             SaveWindowState();
             foreach (var window in OpenWindows.ToList())
             {

@@ -24,17 +24,16 @@ namespace CefSharp
         private static readonly Dictionary<string, Dictionary<string, string>> Cookies =
             new Dictionary<string, Dictionary<string, string>>();
 
-        public static bool IsInitialized { get; private set; }
-
+        /// <summary>
+        /// The stand-in has no engine to start or stop.
+        /// </summary>
         public static bool Initialize(CefSettings settings)
         {
-            IsInitialized = true;
             return true;
         }
 
         public static void Shutdown()
         {
-            IsInitialized = false;
         }
 
         public static CookieManager GetGlobalCookieManager()
@@ -121,18 +120,13 @@ namespace CefSharp
     public class ResourceHandler : IResourceHandler
     {
         public Stream Stream { get; private set; }
-        public string MimeType { get; private set; }
 
         /// <summary>
         /// Reads the file at once, so the file is not held open while the page is shown.
         /// </summary>
         public static ResourceHandler FromFileName(string fileName, string mimeType)
         {
-            return new ResourceHandler
-            {
-                Stream = new MemoryStream(File.ReadAllBytes(fileName)),
-                MimeType = mimeType
-            };
+            return new ResourceHandler { Stream = new MemoryStream(File.ReadAllBytes(fileName)) };
         }
     }
 

@@ -44,16 +44,17 @@ namespace CefSharp.WinForms
 
         public string Address { get; private set; }
         public string Source { get; private set; }
-        public bool IsPopup { get; private set; }
         public IRequestHandler RequestHandler { get; set; }
         public ILifeSpanHandler LifeSpanHandler { get; set; }
         public IContextMenuHandler MenuHandler { get; set; }
         public IResourceHandlerFactory ResourceHandlerFactory { get; set; }
         public event EventHandler<LoadErrorEventArgs> LoadError;
 
+        /// <summary>
+        /// A popup's browser shows its page like any other here.
+        /// </summary>
         public void SetAsPopup()
         {
-            IsPopup = true;
         }
 
         /// <summary>

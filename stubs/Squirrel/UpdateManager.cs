@@ -29,7 +29,6 @@ namespace Squirrel
     {
         public string SHA1 { get; set; }
         public string Filename { get; set; }
-        public long Filesize { get; set; }
         public Version Version { get; set; }
 
         /// <summary>
@@ -46,8 +45,7 @@ namespace Squirrel
             {
                 SHA1 = match.Groups[1].Value,
                 Filename = match.Groups[2].Value,
-                Version = new Version(match.Groups[3].Value),
-                Filesize = long.Parse(match.Groups[5].Value)
+                Version = new Version(match.Groups[3].Value)
             };
         }
     }
