@@ -72,10 +72,10 @@ namespace Desktop.Tests
             Assert.True(cancels("file:///tmp/other.html"));
             Assert.False(cancels("http://localhost:9010/native"));
             Assert.True(cancels("https://elsewhere.example/"));
-            using (new Listener(9020, Listener.Reply(404)))
+            using (var api = new Listener(9020, Listener.Reply(404)))
             {
-                Assert.True(cancels(Host.WebBaseUrl + "/t1/title/blob/t1/h404"));
-                Fixture.WaitFor(() => Application.OpenForms.OfType<DownloadWindow>().Any());
+                Assert.True(cancels(Host.WebBaseUrl + "/t1/title/blob/t1/h" + Guid.NewGuid().ToString("N")));
+                Fixture.WaitFor(() => Application.OpenForms.OfType<DownloadWindow>().Any() && api.Requests.Any());
             }
         }
 
