@@ -21,7 +21,11 @@ var tokens = new ConcurrentDictionary<string, string>(File.Exists(tokensFile)
     ? File.ReadAllLines(tokensFile).Select(line => line.Split(' ')).ToDictionary(p => p[0], p => p[1])
     : new Dictionary<string, string>());
 var sockets = new ConcurrentDictionary<WebSocket, string>();
-var nextId = 0;
+// Users and documents share one counter, started past every id already stored in the folder.
+var nextId = tokens.Values.Concat(Directory.Exists(Path.Combine(data, "documents"))
+        ? Directory.GetDirectories(Path.Combine(data, "documents")).Select(Path.GetFileName) : new string[0])
+    .Select(id => int.TryParse(new string(id.SkipWhile(char.IsLetter).ToArray()), out var n) ? n : 0)
+    .DefaultIfEmpty(0).Max();
 
 var builder = WebApplication.CreateBuilder();
 builder.WebHost.UseUrls("http://127.0.0.1:9010", "http://127.0.0.1:9020", "http://127.0.0.1:7000");
