@@ -1,7 +1,8 @@
 /*
  * Serves blob downloads from a per-user temp cache. A request for an API blob URL
  * (Host.ApiBaseUrl + "/2/blob/", where RequestHandler sends blob requests) is answered from the
- * cached file when one exists. Otherwise a background download starts and CEF loads the URL itself. The constructor creates the cache folder up front so later lookups and
+ * cached file when one exists. Otherwise a background download starts and CEF
+ * loads the URL itself. The constructor creates the cache folder up front so later lookups and
  * downloads have a directory.
  */
 using System.IO;
