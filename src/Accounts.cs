@@ -205,7 +205,7 @@ namespace Desktop
             var serializer = new XmlSerializer(typeof (Accounts));
             serializer.Serialize(stream, Instance);
             stream.Position = 0;
-            var buffer = stream.GetBuffer();
+            var buffer = stream.ToArray();
             buffer = Protect(buffer);
             File.WriteAllBytes(GetCredentialsFilePath(), buffer);
         }

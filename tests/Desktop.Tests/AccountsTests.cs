@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -19,8 +20,12 @@ namespace Desktop.Tests
             {
                 Accounts.AddAccount("u1", "t1", "f1", "ws://localhost/1", "ws://localhost/n1", false, true, "m");
                 Accounts.AddAccount("u2", "t2", "f2", "ws://localhost/2", null, false, false, "m");
+                Accounts.AddAccount("u3", "t3", "f3", "ws://localhost/3", null, false, false, "m");
+                Accounts.AddAccount("u4", "t4", "f4", "ws://localhost/4", null, false, false, "m");
             });
-            Assert.DoesNotContain("u1", Encoding.UTF8.GetString(File.ReadAllBytes(UsersFile)));
+            Assert.DoesNotContain("Accounts", Encoding.UTF8.GetString(File.ReadAllBytes(UsersFile)));
+            Assert.EndsWith("</Accounts>", Encoding.UTF8.GetString(Accounts.Unprotect(File.ReadAllBytes(UsersFile))),
+                StringComparison.Ordinal);
 
             Accounts.Instance.Clear();
             Accounts.Instance.Load();
