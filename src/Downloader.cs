@@ -143,6 +143,8 @@ namespace Desktop
                 Trace("Downloading " + id + " to " + tmpPath + ".");
                 try
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(tmpPath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
                     webClient.DownloadFile(uri, tmpPath);
                     Trace("Renaming " + tmpPath + " to " + path + ".");
                     File.Move(tmpPath, path);

@@ -106,6 +106,9 @@ namespace Desktop.Tests
                 Assert.Equal(path2, Wait<string>(done => downloader.DownloadFileAsync(id, (i, path) => done(path))));
                 Assert.Equal("/" + id, new Uri(cdn.Requests.Single().Url).AbsolutePath);
 
+                var nested = Guid.NewGuid().ToString("N") + "/" + id;
+                Assert.Equal(Bytes, File.ReadAllBytes(Wait<string>(done => downloader.DownloadFileAsync(nested, (i, path) => done(path)))));
+
                 Assert.Null(Wait<string>(done => downloader.DownloadFileAsync("missing.js", (i, path) => done(path))));
                 Assert.False(File.Exists(downloader.GetFilePath("missing.js")));
                 Assert.Throws<ArgumentException>(() => downloader.DownloadFileAsync("../outside.js", null));
