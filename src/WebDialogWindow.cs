@@ -72,8 +72,12 @@ namespace Desktop
             Point position = Scaling.Cef2Px(new Point(parameters.XCoord, parameters.YCoord), this);
             BeginInvoke(new MethodInvoker(() =>
             {
-                // A fresh menu is assigned on every right-click, replacing the form's previous
-                // ContextMenu.
+                // A fresh menu is assigned on every right-click; the form's previous ContextMenu is
+                // disposed first.
+                if (ContextMenu != null)
+                {
+                    ContextMenu.Dispose();
+                }
                 ContextMenu = new ContextMenu();
                 ContextMenu.MenuItems.Add(new MenuItem(Localization._("Developer Tools"), delegate
                 {
@@ -85,16 +89,20 @@ namespace Desktop
 
         /// <summary>
         /// Every LoadError raised by the browser shows the same localized message box and closes
-        /// the dialog, whichever frame or resource failed.
+        /// the dialog, whichever frame or resource failed. The browser raises it on its own thread,
+        /// so the work is queued onto the form's thread with BeginInvoke.
         /// </summary>
         private void OnLoadError(object sender, LoadErrorEventArgs e)
         {
             const string msg = "We encountered an unexpected error. There may be a problem with your network "
                                + "connection, or there may be a temporary error with the service.";
             var localizedMessage = Localization._(msg);
-            MessageBox.Show(this, localizedMessage,
-                Localization._("Service Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-            Close();
+            BeginInvoke(new MethodInvoker(() =>
+            {
+                MessageBox.Show(this, localizedMessage,
+                    Localization._("Service Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Close();
+            }));
         }
     }
 

@@ -2,8 +2,9 @@
  * Stand-in for CefSharp's WinForms browser control. It renders no HTML: each navigation runs off
  * the main thread through the request handler and resource handler factory as CEF does, fetches
  * the page over HTTP (or from a file or a handler) and shows its title, text, links and images as
- * lines. A link click navigates, a target=_blank link asks the life span handler, a right-click
- * goes to the menu handler, and scripts sent to the page are listed under it.
+ * lines; a failure raises LoadError on that thread, as CEF does. A link click navigates, a
+ * target=_blank link asks the life span handler, a right-click goes to the menu handler, and
+ * scripts sent to the page are listed under it.
  */
 using System;
 using System.Collections.Generic;
@@ -118,13 +119,10 @@ namespace CefSharp.WinForms
             {
                 var error = e is WebException ? CefErrorCode.ConnectionRefused : CefErrorCode.Failed;
                 ShowLines(url, new List<Control> { Line("Failed to load " + request.Url + ": " + e.Message) });
-                OnMainThread(() =>
+                if (LoadError != null)
                 {
-                    if (LoadError != null)
-                    {
-                        LoadError(this, new LoadErrorEventArgs(error, e.Message, request.Url));
-                    }
-                });
+                    LoadError(this, new LoadErrorEventArgs(error, e.Message, request.Url));
+                }
             }
         }
 

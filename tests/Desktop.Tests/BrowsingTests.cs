@@ -144,14 +144,15 @@ namespace Desktop.Tests
         public void TheDialogAddsTheSessionClosesWhenDoneAndCancelsPopups()
         {
             var window = SignedIn();
+            Func<WebDialogWindow> open = () => Fixture.Run(() =>
+            {
+                var opened = new WebDialogWindow(window, Host.WebBaseUrl + "/settings");
+                opened.Show();
+                return opened;
+            });
             using (new Listener(9010, Listener.Reply(200)))
             {
-                var dialog = Fixture.Run(() =>
-                {
-                    var opened = new WebDialogWindow(window, Host.WebBaseUrl + "/settings");
-                    opened.Show();
-                    return opened;
-                });
+                var dialog = open();
                 var handler = (IRequestHandler) dialog.WebView.RequestHandler;
 
                 var request = new Request(Host.WebBaseUrl + "/settings?page=2");
@@ -168,6 +169,13 @@ namespace Desktop.Tests
                 handler.OnProtocolExecution(null, null, "jaltetra-web-dialog://done");
                 Fixture.WaitFor(() => dialog.IsDisposed);
             }
+
+            var failed = open();
+            Func<Form> serviceError = () => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Service Error");
+            Fixture.WaitFor(() => serviceError() != null);
+            Assert.False(Fixture.Run(() => serviceError().InvokeRequired));
+            Fixture.Run(() => serviceError().Close());
+            Fixture.WaitFor(() => failed.IsDisposed);
         }
     }
 }
