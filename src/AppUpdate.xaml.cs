@@ -53,10 +53,10 @@ namespace Desktop
             // an exception carrying the count, and the first match is returned.
             get
             {
-                var savers = Application.Current.Windows.OfType<AppUpdate>().ToList();
-                if (savers.Count > 1) Logging.Exception(new Exception("" + savers.Count));
-                if (!savers.Any()) return null;
-                return savers[0];
+                var updateWindows = Application.Current.Windows.OfType<AppUpdate>().ToList();
+                if (updateWindows.Count > 1) Logging.Exception(new Exception("" + updateWindows.Count));
+                if (!updateWindows.Any()) return null;
+                return updateWindows[0];
             }
         }
 
