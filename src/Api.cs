@@ -19,8 +19,7 @@ namespace Desktop
             // example, docx/abc with secret k gives docx/abc?s=k, which AddQueryString then
             // extends with extraArgs.
             var apiCallSecret = secretPath == null ? apiCall : string.Format("{0}?s={1}", apiCall, secretPath);
-            var url = Host.ApiBaseUrl + "/2/" + Strings.AddQueryString(apiCallSecret, extraArgs);
-            return url;
+            return Host.ApiBaseUrl + "/2/" + Strings.AddQueryString(apiCallSecret, extraArgs);
         }
 
         private static void AddAuthorizationAndDeviceHeaders(WebClient client, string authToken)

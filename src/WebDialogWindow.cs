@@ -353,8 +353,7 @@ namespace Desktop
         private void AddAuthorizationAndDeviceHeaders(IRequest request)
         {
             NameValueCollection headers = request.Headers;
-            var window = _windowParent;
-            Syncer syncer = window.Syncer;
+            Syncer syncer = _windowParent.Syncer;
             if (syncer != null)
             {
                 headers.Set("Authorization", string.Format("Bearer {0}", syncer.User.AuthToken));
