@@ -22,7 +22,7 @@ namespace Desktop
     public class WebSocketController
     {
         private const int ReconnectPeriodMs = 20 * 1000;
-        private const int HearbeatPeriodMs = 30 * 1000;
+        private const int HeartbeatPeriodMs = 30 * 1000;
 
         public WebSocketMessageDelegate MessageDelegate;
         public WebSocketConnectionDelegate ConnectionDelegate;
@@ -213,7 +213,7 @@ namespace Desktop
         {
             Check.MainThread();
             StopHeartbeat();
-            _heartbeatTimer = new Timer(HearbeatPeriodMs);
+            _heartbeatTimer = new Timer(HeartbeatPeriodMs);
             _heartbeatTimer.Elapsed += Heartbeat;
             _heartbeatTimer.Enabled = true;
         }
