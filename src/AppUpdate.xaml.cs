@@ -7,8 +7,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
-using Application = System.Windows.Application;
-using Window = System.Windows.Window;
 
 namespace Desktop
 {

@@ -6,7 +6,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using WindowsRegion = System.Drawing.Region;
 namespace Desktop
 {
     public sealed class FormStyle
